@@ -16,6 +16,10 @@ static class Native
     [DllImport("user32.dll")] public static extern bool ClientToScreen(nint h, ref Point p);
     [DllImport("user32.dll")] public static extern nint WindowFromPoint(Point p);
     [DllImport("user32.dll")] public static extern nint GetAncestor(nint h, uint flag);
+    /// <summary>
+    /// GetAncestor flag for the root window.
+    /// </summary>
+    public const uint GA_ROOT = 2;
     public delegate bool Callback(nint h, nint p);
     /// <summary>
     /// Field order matches the Win32 POINT and RECT layouts these calls expect.

@@ -8,7 +8,7 @@ static class Visual
     /// Warm yellow-orange test: red dominant, blue under three quarters of red, green at most
     /// slightly above red.
     /// </summary>
-    static bool Gold(Color c) => c.R > 140 && c.G > 90 && c.B < c.R * .75 && c.G < c.R * 1.05;
+    internal static bool Gold(Color c) => c.R > 140 && c.G > 90 && c.B < c.R * .75 && c.G < c.R * 1.05;
     /// <summary>
     /// Also accepts bright, nearly grey pixels (all channels above 170, spread under 45), so white
     /// text counts as foreground too.
