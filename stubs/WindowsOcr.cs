@@ -26,9 +26,10 @@ namespace Windows.Graphics.Imaging
         public required int Width { get; init; }
         public required int Height { get; init; }
 
-        // Only Bgra8 is written by the callers; the alpha byte is ignored, as the mode says.
+        // Only Bgra8 is written by the callers; the alpha byte is ignored, as the mode says. The
+        // buffer is already a detached copy, so it is kept as it is.
         public static SoftwareBitmap CreateCopyFromBuffer(byte[] buffer, BitmapPixelFormat format, int width, int height, BitmapAlphaMode alpha) =>
-            new() { Pixels = (byte[])buffer.Clone(), Width = width, Height = height };
+            new() { Pixels = buffer, Width = width, Height = height };
 
         public void Dispose() { }
     }

@@ -22,8 +22,10 @@ static class Worker
     public static Dictionary<string, string> Recognize(string target, string? fixture = null, string? host = null)
     {
         var output = Path.Combine(TemporaryFolder(), "result.ini");
-        string[] args = fixture == null ? [target, output] : host == null ? [target, output, Fixture(fixture)] : [target, output, Fixture(fixture), host];
-        using var worker = Start(args);
+        var args = new List<string> { target, output };
+        if (fixture != null) args.Add(Fixture(fixture));
+        if (host != null) args.Add(host);
+        using var worker = Start([.. args]);
         Assert.True(worker.WaitForExit(60_000), "the worker did not finish");
         return Read(output);
     }
