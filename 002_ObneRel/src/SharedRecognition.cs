@@ -1,8 +1,4 @@
 using Windows.Media.Ocr;
-using Windows.Graphics.Imaging;
-using System.Drawing.Drawing2D;
-using Windows.Storage.Streams;
-using SharedText = ObneRel.HostIdentity;
 
 static class SharedRecognition
 {

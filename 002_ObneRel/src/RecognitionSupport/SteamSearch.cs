@@ -3,7 +3,7 @@ using System.Drawing.Drawing2D;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage.Streams;
-using SharedText = ObneRel.HostIdentity;
+using ObneRel;
 
 namespace RecognitionSupport;
 
@@ -58,7 +58,7 @@ static class SteamSearch
         var result = await engine.RecognizeAsync(bitmap);
         // Overwrites the debug file with the raw OCR text.
         if (debug != null) File.WriteAllText(debug, result.Text);
-        return SharedText.Normalize(result.Text) == SharedText.Normalize(name);
+        return HostIdentity.Normalize(result.Text) == HostIdentity.Normalize(name);
     }
 
     /// <summary>Locates Steam's search input by its dark fill and bordered frame.</summary>
