@@ -98,7 +98,7 @@ internal class Program
     {
         try
         {
-            Native.SetProcessDpiAwarenessContext((nint)(-4));
+            Native.SetProcessDpiAwarenessContext(-4);
             var candidates = new List<(int X, int Y, long Window)>();
             var windows = new List<nint>();
             if (fixture == null)
@@ -296,7 +296,7 @@ internal class Program
 					// pixels of its left edge and no more than 40 pixels below it. Both limits are
 					// multiplied by scale because OCR coordinates are scaled.
 					if(target=="TaldanexRow"&&!result.Lines.Any(next =>
-						System.Text.RegularExpressions.Regex.IsMatch(Normalize(next.Text), "^heroesofhammerwatch(ii|2|11|ll)$") &&
+						Regex.IsMatch(Normalize(next.Text), "^heroesofhammerwatch(ii|2|11|ll)$") &&
 						Math.Abs(next.Words.Min(w => w.BoundingRect.Left) - left) < 60 * scale &&
 						next.Words.Min(w => w.BoundingRect.Top) >= bottom &&
 						next.Words.Min(w => w.BoundingRect.Top) < bottom + 40 * scale))
