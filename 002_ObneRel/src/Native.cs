@@ -31,11 +31,10 @@ static class Native
     /// Exact, case-sensitive title match. Titles of 256 or more characters come back cut to 255 and
     /// never match.
     /// </summary>
-    static bool IsAny(nint hwnd, params string[] titles)
+    static bool HasTitle(nint hwnd, params string[] titles)
     {
         var text = new StringBuilder(256); GetWindowText(hwnd, text, text.Capacity);
-        var value = text.ToString();
-        return titles.Contains(value);
+        return titles.Contains(text.ToString());
     }
 
     /// <summary>
@@ -55,7 +54,7 @@ static class Native
         finally { CloseHandle(process); }
     }
 
-    public static bool IsFriendsWindow(nint hwnd) => IsAny(hwnd, "Friends List", "Friends & Chat", "Friends");
+    public static bool IsFriendsWindow(nint hwnd) => HasTitle(hwnd, "Friends List", "Friends & Chat", "Friends");
     /// <summary>
     /// True when the owning process is named steam or steamwebhelper; the check is case-sensitive.
     /// Any exception counts as false.
@@ -65,8 +64,7 @@ static class Native
         try
         {
             GetWindowThreadProcessId(hwnd, out var pid);
-            var process = ProcessName(pid);
-            return process is "steamwebhelper" or "steam";
+            return ProcessName(pid) is "steamwebhelper" or "steam";
         }
         catch { return false; }
     }

@@ -31,8 +31,7 @@ static class Visual
         // limit early.
         pixels = pixels.OrderByDescending(p => p.Gold).ToList();
         var source = new bool[image.Width * image.Height];
-        var whole = new Rectangle(0, 0, image.Width, image.Height);
-        var rows = image.LockBits(whole, System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+        var rows = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
         var bytes = new byte[Math.Abs(rows.Stride) * image.Height];
         try { Marshal.Copy(rows.Scan0, bytes, 0, bytes.Length); }
         finally { image.UnlockBits(rows); }

@@ -114,14 +114,14 @@ static class SteamSearch
             {
                 var bottom = y + height;
                 if (bottom >= image.Height) break;
-                var edged2 = 0; var dark = 0;
+                var bottomEdged = 0; var dark = 0;
                 for (var x = minPad; x < right; x += 5)
                 {
-                    if (Border(image.GetPixel(x, bottom))) edged2++;
+                    if (Border(image.GetPixel(x, bottom))) bottomEdged++;
                     var p = image.GetPixel(x, y + height / 2);
                     if (p.R < 60 && p.G < 64 && p.B < 72) dark++;
                 }
-                if (edged2 > ((right - minPad) / 5) * .72 && dark > ((right - minPad) / 5) * .55)
+                if (bottomEdged > ((right - minPad) / 5) * .72 && dark > ((right - minPad) / 5) * .55)
                     return new Rectangle(minPad, y, right - minPad, height);
             }
         }
