@@ -18,7 +18,7 @@ internal class Program
             Directory.CreateDirectory(folder);
             using var parent = Process.GetProcessById(int.Parse(args[2]));
             var hostName = ObneRel.HostIdentity.Read(folder);
-            string last = "";
+            string lastId = "";
             DateTime lastWrite = DateTime.MinValue;
             using var self = Process.GetCurrentProcess();
             int completed = 0;
@@ -36,7 +36,7 @@ internal class Program
                         // timestamp, so a rewritten copy is not answered twice. A request with
                         // fewer than two fields leaves the timestamp alone, so a file still being
                         // written is read again on the next poll.
-                        if (parts.Length >= 2 && parts[0] != last)
+                        if (parts.Length >= 2 && parts[0] != lastId)
                         {
                             var requestId = parts[0];
                             var temporary = Path.Combine(folder, "recognition-response.tmp");
@@ -64,7 +64,7 @@ internal class Program
                             await PublishResponse(temporary, Path.Combine(folder, "recognition-response.ini"));
                             // The id and timestamp are recorded only after publishing, so an
                             // IOException during the move leaves the request to be retried.
-                            last = requestId;
+                            lastId = requestId;
                             lastWrite = requestWrite;
                             completed++;
                             if (recycle)
